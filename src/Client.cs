@@ -178,8 +178,8 @@ namespace OPC_Client
 
          
             int Cancelid;
-            // The transaction id and the server handle count are both fixed at 1, so only the
-            // server handle at index 1 is refreshed.
+            // Source 1 reads the server's cache and the transaction id is fixed at 1; every item
+            // of the group is refreshed.
             Group1.AsyncRefresh(1, 1, out Cancelid);
 
 
@@ -253,6 +253,48 @@ namespace OPC_Client
         private static System.Timers.Timer timer = new System.Timers.Timer(60 * 1000);
 
 
+        #region 连接
+        /// <summary>
+        /// 连接服务器并订阅itemIDs中的项; item k gets client handle k and, when the server knows it,
+        /// dataCenter[k].
+        /// </summary>
+        public void Connect()
+        {
+            Server1 = new OPCServer();
+            Server1.Connect(_opcServerName);
+            Server1.ServerShutDown += OPCServer_ServerShutDown;
+            Groups1 = Server1.OPCGroups;
+            Group1 = Groups1.Add("Group1");
+            Group1.IsSubscribed = true;
+            Group1.DataChange += Group_DataChange;
+            Group1.AsyncWriteComplete += Group1_AsyncWriteComplete;
+            Items1 = Group1.OPCItems;
+
+            // Index 0 of both arrays is the padding slot, as in AsyncWriteMuchValue.
+            Array ids = itemIDs.ToArray();
+            Array clientHandles = Enumerable.Range(0, itemIDs.Count).ToArray();
+            Items1.AddItems(itemIDs.Count - 1, ref ids, ref clientHandles, out Array serverHandles, out Array errors);
+            for (int k = 1; k < itemIDs.Count; k++)
+            {
+                // An item the server rejects gets no entry.
+                if ((int)errors.GetValue(k) == 0)
+                {
+                    int serverID = (int)serverHandles.GetValue(k);
+                    dataCenter[k] = new Data
+                    {
+                        id = k,
+                        serverID = serverID,
+                        itemID = itemIDs[k],
+                        description = descritions[k],
+                        equipMentCode = equipMentCodes[k],
+                        dataType = GetDataType(Items1.GetOPCItem(serverID).CanonicalDataType)
+                    };
+                }
+            }
+            isConnected = true;
+        }
+
+        #endregion
         #region 断开连接处理
 
         private void OPCServer_ServerShutDown(string Reason)
