@@ -121,10 +121,11 @@ namespace OPCAutomation
             Array qualities = OneBased(typeof(int), n), times = OneBased(typeof(DateTime), n);
             for (int i = 1; i <= n; i++)
             {
-                handles.SetValue(items[i - 1].ClientHandle, i);
-                values.SetValue(items[i - 1].tag.Value, i);
-                qualities.SetValue(items[i - 1].tag.Value == null ? 0 : 192, i);
-                times.SetValue(items[i - 1].tag.Time, i);
+                OPCItem item = items[i - 1];
+                handles.SetValue(item.ClientHandle, i);
+                values.SetValue(item.tag.Value, i);
+                qualities.SetValue(item.tag.Value == null ? 0 : 192, i);
+                times.SetValue(item.tag.Time, i);
             }
             if (n > 0) DataChange?.Invoke(TransactionID, n, ref handles, ref values, ref qualities, ref times);
         }
