@@ -352,8 +352,8 @@ namespace OPC_Client
               // expected by AsyncWrite.
               tmp_server_ids.Add(0);
 
-                // Ids missing from dataCenter are left out, so the handle list can end up shorter
-                // than values and no longer match it by position.
+                // An id missing from dataCenter keeps its place with handle 0, which the server
+                // rejects in erros, so the handles still match values by position.
                 foreach (int test in clientIDs)
                 {
                     if (dataCenter.TryGetValue(test, out Data tmp))
@@ -361,9 +361,14 @@ namespace OPC_Client
 
                         tmp_server_ids.Add(tmp.serverID);
                     }
+                    else
+                    {
+                        tmp_server_ids.Add(0);
+                    }
                 }
                  
-              // This pads values to the same 1-based layout and also changes the caller's list.
+              // This pads a copy of values to the same 1-based layout; the caller's list stays as it was.
+              values = new List<Object>(values);
               values.Insert(0, 0);
 
               Array values_array = values.ToArray();

@@ -83,6 +83,18 @@ public class ClientTests
         client.AsyncWriteMuchValue(1, new List<int> { 3 }, new List<object> { "twelve" }, out _, 43, out _);
         Assert.True(completed.TryTake(out result, 5000));
         Assert.NotEqual(0, result.Item2.Single());
+
+        // An unknown id keeps its place, and the values list can be sent again as it is.
+        var values = new List<object> { 40.5, 99, 13 };
+        for (int i = 0; i < 2; i++)
+        {
+            client.AsyncWriteMuchValue(3, new List<int> { 1, 2, 3 }, values, out _, 44, out _);
+            Assert.True(completed.TryTake(out result, 5000));
+            Assert.Equal(new[] { true, false, true }, result.Item2.Select(e => e == 0));
+            Assert.Equal(new[] { 1, 3 }, Notice());
+            Assert.Equal(40.5f, client.dataCenter[1].value);
+            Assert.Equal(13, client.dataCenter[3].value);
+        }
     }
 
     [Fact]
