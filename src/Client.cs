@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using OPCAutomation;
 
 using System.Threading;
@@ -113,39 +114,39 @@ namespace OPC_Client
         {
            
            
-                switch (dataType)
+                switch ((VarEnum)dataType)
                 {
-                case 2:
+                case VarEnum.VT_I2:
                     return "Short";
-                case 3:
+                case VarEnum.VT_I4:
                      return  "INT";
-                case 4:
+                case VarEnum.VT_R4:
                     return "REAL";
-                case 5:
+                case VarEnum.VT_R8:
                     return  "Double";
-                case 7:
+                case VarEnum.VT_DATE:
                     return "Date";
-                case 11:
+                case VarEnum.VT_BOOL:
                     return "BOOL";
-                case 16:
+                case VarEnum.VT_I1:
                     return "Char";
-                case 17:
+                case VarEnum.VT_UI1:
                     return "Byte";
-                case 18:              
+                case VarEnum.VT_UI2:              
                     return "Word";
-                case 19:                  
+                case VarEnum.VT_UI4:                  
                     return "Double Word";
-                case 8203:
+                case VarEnum.VT_ARRAY | VarEnum.VT_BOOL:
                     return "Boolean Array";
-                case 8209:
+                case VarEnum.VT_ARRAY | VarEnum.VT_UI1:
                     return "Byte Array*";
-                case 8194:
+                case VarEnum.VT_ARRAY | VarEnum.VT_I2:
                     return  "Short Array*";
-                case 8:
+                case VarEnum.VT_BSTR:
                     return "String";
-                case 21:
+                case VarEnum.VT_UI8:
                     return "QWord";
-                case 20:
+                case VarEnum.VT_I8:
                     return "LLong";
                 default:
                     return "Default";

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace OPCAutomation
 {
@@ -69,11 +70,13 @@ namespace OPCAutomation
         /// <summary>Converts the value to the tag's type; false, and nothing changes, when it can't.</summary>
         public bool Set(object value, DateTime time)
         {
-            Type type = VT switch
+            Type type = (VarEnum)VT switch
             {
-                2 => typeof(short), 3 => typeof(int), 4 => typeof(float), 5 => typeof(double), 7 => typeof(DateTime),
-                11 => typeof(bool), 16 => typeof(sbyte), 17 => typeof(byte), 18 => typeof(ushort), 19 => typeof(uint),
-                20 => typeof(long), 21 => typeof(ulong), _ => typeof(string)
+                VarEnum.VT_I2 => typeof(short), VarEnum.VT_I4 => typeof(int), VarEnum.VT_R4 => typeof(float),
+                VarEnum.VT_R8 => typeof(double), VarEnum.VT_DATE => typeof(DateTime), VarEnum.VT_BOOL => typeof(bool),
+                VarEnum.VT_I1 => typeof(sbyte), VarEnum.VT_UI1 => typeof(byte), VarEnum.VT_UI2 => typeof(ushort),
+                VarEnum.VT_UI4 => typeof(uint), VarEnum.VT_I8 => typeof(long), VarEnum.VT_UI8 => typeof(ulong),
+                _ => typeof(string)
             };
             try
             {
