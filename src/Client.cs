@@ -229,7 +229,7 @@ namespace OPC_Client
                         }
                         else
                         {
-                            tmp.timeStamp = (((DateTime)timeStamp).ToString("yyyy/MM/dd HH:mm:ss:ffff"));
+                            tmp.timeStamp = timeStamp.ToString("yyyy/MM/dd HH:mm:ss:ffff");
                         }
                        
                     }
@@ -325,8 +325,7 @@ namespace OPC_Client
                 int tmp_server_id = 0;
                     if (dataCenter.TryGetValue(clientID, out Data tmp))
                     {
-                        // This repeats the lookup; tmp already holds the same entry.
-                        tmp_server_id = dataCenter[clientID].serverID;
+                        tmp_server_id = tmp.serverID;
 
                         // This is a synchronous write to one item, addressed by its server handle
                         // rather than by the client id.
