@@ -354,9 +354,9 @@ namespace OPC_Client
 
                 // An id missing from dataCenter keeps its place with handle 0, which the server
                 // rejects in erros, so the handles still match values by position.
-                foreach (int test in clientIDs)
+                foreach (int clientID in clientIDs)
                 {
-                    if (dataCenter.TryGetValue(test, out Data tmp))
+                    if (dataCenter.TryGetValue(clientID, out Data tmp))
                     {
 
                         tmp_server_ids.Add(tmp.serverID);
